@@ -1,5 +1,3 @@
-using CG;
-
 namespace ZenmeNia {
     /// <summary>
     /// Failures start at 201, apart from SendFileError's 1xx range, so a number identifies its
