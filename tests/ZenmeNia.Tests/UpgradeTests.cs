@@ -1,0 +1,47 @@
+using System.IO;
+using FacadeDeaClient.ServiceReference_FacadeDea;
+using Xunit;
+
+namespace ZenmeNia.Tests
+{
+    [Collection("stand-in")]
+    public class UpgradeTests
+    {
+        readonly StandIn standIn;
+        readonly string dir;
+
+        public UpgradeTests(StandIn standIn)
+        {
+            this.standIn = standIn;
+            standIn.Tasks(StandIn.Uid, new FiTRefreshConnectionPointTasksResponse { IsActive = true, NextRefreshPeriodInMinutes = 1 });
+            dir = standIn.CopyProgram();
+        }
+
+        [Fact]
+        public void Upgrade_EndsTheRunWhenAGreaterProgramFileStandsBeside()
+        {
+            File.Copy(Path.Combine(dir, "ZenmeNia.exe"), Path.Combine(dir, "ZenmeNia_2.exe"));
+            using (var run = standIn.Start(dir, "-debug /instance=Branch1", StandIn.Uid))
+            {
+                Assert.True(run.Exited(30), run.Output);
+                Assert.Contains("Nalezen upgrade from ZenmeNia.exe to ZenmeNia_2.exe", run.Output);
+            }
+        }
+
+        [Fact]
+        public void UploadThread_MovesANewProgramFileBesideTheExe()
+        {
+            string upload = Directory.CreateDirectory(Path.Combine(dir, "Upload")).FullName;
+            File.Copy(Path.Combine(dir, "ZenmeNia.exe"), Path.Combine(upload, "ZenmeNia_2.exe"));
+            File.Copy(Path.Combine(dir, "ZenmeNia.exe"), Path.Combine(upload, "ZenmeNia.exe"));
+            using (var run = standIn.Start(dir, "/instance=Branch1", StandIn.Uid))
+            {
+                Assert.True(run.WaitFor(() => File.Exists(Path.Combine(dir, "ZenmeNia_2.exe")), 30), run.Output);
+                Assert.False(File.Exists(Path.Combine(upload, "ZenmeNia_2.exe")));
+                Assert.True(File.Exists(Path.Combine(upload, "ZenmeNia.exe")));
+                Assert.True(run.Exited(90), run.Output);
+                Assert.Contains("Nalezen upgrade from ZenmeNia.exe to ZenmeNia_2.exe", run.Output);
+            }
+        }
+    }
+}
