@@ -69,7 +69,7 @@ namespace ZenmeNia
             {
                 var arg = Environment.GetCommandLineArgs().ToList();
                 var ix = arg.IndexOf("-runapp") + 1;
-                if (ix < arg.Count)
+                if (ix > 0 && ix < arg.Count)
                 {
                     string handle = arg[ix];
                     if (handle == "no")

@@ -39,6 +39,7 @@ namespace ZenmeNia.Tests
                 Assert.True(run.WaitFor(() => File.Exists(Path.Combine(dir, "ZenmeNia_2.exe")), 30), run.Output);
                 Assert.False(File.Exists(Path.Combine(upload, "ZenmeNia_2.exe")));
                 Assert.True(File.Exists(Path.Combine(upload, "ZenmeNia.exe")));
+                Assert.True(run.WaitFor("Nenalezen mutex za parametrem -runapp", 5), run.Output);
                 Assert.True(run.Exited(90), run.Output);
                 Assert.Contains("Nalezen upgrade from ZenmeNia.exe to ZenmeNia_2.exe", run.Output);
             }
