@@ -28,11 +28,11 @@ namespace ZenmeNia
                             string target = Path.Combine(exeDirectory, Path.GetFileName(file));
                             if (File.Exists(target))
                             {
-                                Gurock.SmartInspect.SiAuto.Main.LogWarning("Soubor " + target + " uz existuje, zustava v Upload");
+                                Gurock.SmartInspect.SiAuto.Main.LogWarning("Soubor " + target + " už existuje, zůstává v Upload");
                                 continue;
                             }
                             File.Move(file, target);
-                            Gurock.SmartInspect.SiAuto.Main.LogMessage("Presunut upgrade " + file + " do " + target);
+                            Gurock.SmartInspect.SiAuto.Main.LogMessage("Přesunut upgrade " + file + " do " + target);
                         }
                     }
                 }
