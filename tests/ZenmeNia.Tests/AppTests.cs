@@ -16,7 +16,6 @@ namespace ZenmeNia.Tests
         public AppTests(StandIn standIn)
         {
             this.standIn = standIn;
-            standIn.Tasks(StandIn.Uid, new FiTRefreshConnectionPointTasksResponse { IsActive = true, NextRefreshPeriodInMinutes = 1 });
         }
 
         [Fact]

@@ -16,7 +16,8 @@ namespace ZenmeNia.Tests
 
     /// <summary>
     /// The DealerService stand-in, started once with stubs/FacadeDea/start on its own port and data
-    /// folder, and the program run from copies of its build output.
+    /// folder, where Uid is an active connection point without tasks, and the program run from
+    /// copies of its build output.
     /// </summary>
     public class StandIn : IDisposable
     {
@@ -34,6 +35,7 @@ namespace ZenmeNia.Tests
                 repo = Path.GetDirectoryName(repo);
             server = new Run(repo, "bash", $"stubs/FacadeDea/start 9530 \"{Data}\"");
             Assert.True(server.WaitFor("DealerService stand-in at", 60), server.Output);
+            Tasks(Uid, new FiTRefreshConnectionPointTasksResponse { IsActive = true, NextRefreshPeriodInMinutes = 1 });
         }
 
         public void Dispose()

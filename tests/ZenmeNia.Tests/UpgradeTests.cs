@@ -1,5 +1,4 @@
 using System.IO;
-using FacadeDeaClient.ServiceReference_FacadeDea;
 using Xunit;
 
 namespace ZenmeNia.Tests
@@ -13,7 +12,6 @@ namespace ZenmeNia.Tests
         public UpgradeTests(StandIn standIn)
         {
             this.standIn = standIn;
-            standIn.Tasks(StandIn.Uid, new FiTRefreshConnectionPointTasksResponse { IsActive = true, NextRefreshPeriodInMinutes = 1 });
             dir = standIn.CopyProgram();
         }
 
