@@ -80,12 +80,15 @@ namespace ZenmeNia
                     using (Mutex m = Mutex.OpenExisting(handle))
                     {
                         // With a single handle, WaitAny blocks until this thread acquires the
-                        // mutex and returns 0. If the owner ends without releasing it,
-                        // AbandonedMutexException is thrown instead.
+                        // mutex and returns 0: the owner released it to stop this app, so the
+                        // mutex is given back and the main routine cancelled. If the owner ends
+                        // without releasing it, AbandonedMutexException is thrown instead.
                         switch (WaitHandle.WaitAny(new[] { m }))
                         {
                             case 0:
                                 SPSI.Base.BaseSmartInspect.LogMessage("Got signalled.");
+                                m.ReleaseMutex();
+                                cancellation.Cancel();
                                 break;
                             case 1:
                                 SPSI.Base.BaseSmartInspect.LogMessage("Exitted normally.");
