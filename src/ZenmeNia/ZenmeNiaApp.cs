@@ -857,6 +857,7 @@ namespace ZenmeNia
             var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
             if (k == null)
                 return null;
+            using (k)
             {
                 foreach (var namery in k.GetValueNames())
                 {
