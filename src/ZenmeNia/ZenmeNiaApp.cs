@@ -32,7 +32,7 @@ namespace ZenmeNia
         /// Overwritten by each refresh reply.
         /// </summary>
         public int NextRefreshPeriodInMinutes = 1;
-        Thread externalBreakMutex;
+        Thread externalBreakThread;
         Thread uploadServiceThread;
         Dictionary<Guid, RecipientResolver> ReceiverPool = new Dictionary<Guid, RecipientResolver>();
         Dictionary<Guid, SendResolver> SenderPool = new Dictionary<Guid, SendResolver>();
@@ -186,15 +186,15 @@ namespace ZenmeNia
             {
                 endpoint = new EndpointAddress(extrauri);
             }
-            var cc = new FacadeDeaClient.ServiceReference_FacadeDea.DealerServiceClient(wsBinding, endpoint);
-            var cred = cc.Endpoint.Behaviors.OfType<System.ServiceModel.Description.ClientCredentials>().First();
+            var dealerClient = new FacadeDeaClient.ServiceReference_FacadeDea.DealerServiceClient(wsBinding, endpoint);
+            var cred = dealerClient.Endpoint.Behaviors.OfType<System.ServiceModel.Description.ClientCredentials>().First();
 
             cred.UserName.UserName = "userZenmeNia";
             cred.UserName.Password = string.Empty;
 
             // Resolvers keep the client they were constructed with, so assigning a new one here
             // does not affect existing resolvers.
-            client = cc;
+            client = dealerClient;
 
         }
 
@@ -229,12 +229,12 @@ namespace ZenmeNia
 
 
                     Gurock.SmartInspect.SiAuto.Main.LogWarning("breakmutex");
-                    externalBreakMutex = new Thread(ExternalBreakThread);
+                    externalBreakThread = new Thread(ExternalBreakThread);
 
                     // only if running under run.cmd - started from the service
                     if (!Environment.GetCommandLineArgs().Contains("-debug"))
                     {
-                        externalBreakMutex.Start();
+                        externalBreakThread.Start();
                     }
 
 
@@ -289,9 +289,9 @@ namespace ZenmeNia
             if (rec.DestinationPointSettings_UID == null)
                 return;
 
-            if (ReceiverPool.TryGetValue(rec.DestinationPointSettings_UID.Value, out RecipientResolver stat))
+            if (ReceiverPool.TryGetValue(rec.DestinationPointSettings_UID.Value, out RecipientResolver resolver))
             {
-                stat.UpdateFrom(rec);
+                resolver.UpdateFrom(rec);
                 return;
             }
             BaseSmartInspect.LogWarning("Starting Recipient " + rec.PipeCode);
@@ -311,9 +311,9 @@ namespace ZenmeNia
             if (rec.DestinationPointSettings_UID == null)
                 return;
 
-            if (SenderPool.TryGetValue(rec.DestinationPointSettings_UID.Value, out SendResolver stat))
+            if (SenderPool.TryGetValue(rec.DestinationPointSettings_UID.Value, out SendResolver resolver))
             {
-                stat.UpdateFrom(rec);
+                resolver.UpdateFrom(rec);
                 return;
             }
             SenderPool[rec.DestinationPointSettings_UID.Value] =
@@ -385,7 +385,7 @@ namespace ZenmeNia
         }
         async Task MainThreadRoutineAsync()
         {
-            object failit = null;
+            object failure = null;
             int errcnt = 0;
             using (new LogEnterLeaveMethod(null))
             {
@@ -453,8 +453,8 @@ namespace ZenmeNia
                             // notused is lazy and re-evaluated on each use. This is safe because
                             // the pool is only changed after the loop below.
                             var foundIds = recipients.Select(a => a.DestinationPointSettings_UID.Value);
-                            var foundIdsA = ReceiverPool.Select(a => a.Key);
-                            var notused = foundIdsA.Except(foundIds);
+                            var poolIds = ReceiverPool.Select(a => a.Key);
+                            var notused = poolIds.Except(foundIds);
                             Gurock.SmartInspect.SiAuto.Main.LogDebug($"recip{ReceiverPool.Count} send {SenderPool.Count} notused {notused.Count()}");
                             foreach (var n in notused)
                             {
@@ -473,18 +473,18 @@ namespace ZenmeNia
                         }
                         catch (CommunicationObjectFaultedException ex)
                         {
-                            failit = ex;
+                            failure = ex;
                         }
                         catch (FaultException ex)
                         {
-                            failit = ex;
+                            failure = ex;
                         }
                         catch (Exception ex)
                         {
-                            failit = ex;
+                            failure = ex;
                         }
 
-                        switch (failit)
+                        switch (failure)
                         {
                             // The client is not recreated in this routine, so it ends after the
                             // grace period. It returns without draining the pools.
@@ -520,7 +520,7 @@ namespace ZenmeNia
                                 }
                                 break;
                         }
-                        failit = null;
+                        failure = null;
 
 
                         TestUpgrade();
@@ -734,10 +734,10 @@ namespace ZenmeNia
                 Instance = arg;
             }
             // pokud se pousti ze PC a nikoliv ze service, tak nenastavi vstupni parametr /svcver
-            var namearg2 = Environment.GetCommandLineArgs().Where(a => a.StartsWith("/svcver=")).FirstOrDefault();
-            if (!string.IsNullOrEmpty(namearg2))
+            var svcverarg = Environment.GetCommandLineArgs().Where(a => a.StartsWith("/svcver=")).FirstOrDefault();
+            if (!string.IsNullOrEmpty(svcverarg))
             {
-                FileVersionSvc = namearg2.Substring("/svcver=".Length);
+                FileVersionSvc = svcverarg.Substring("/svcver=".Length);
             }
 
 
@@ -833,9 +833,9 @@ namespace ZenmeNia
         Guid? LoadConfig(string configFileName)
         {
             fileConfig.Clear();
-            foreach (var cc in File.ReadAllLines(configFileName))
+            foreach (var line in File.ReadAllLines(configFileName))
             {
-                var pair = cc.Trim().Split('=');
+                var pair = line.Trim().Split('=');
                 if (pair.Length == 2 && Guid.TryParse(pair[1], out Guid guid))
                 {
                     fileConfig[pair[0]] = guid;
@@ -859,11 +859,11 @@ namespace ZenmeNia
                 return null;
             using (k)
             {
-                foreach (var namery in k.GetValueNames())
+                foreach (var valueName in k.GetValueNames())
                 {
-                    if (Guid.TryParse((string)k.GetValue(namery), out Guid val))
+                    if (Guid.TryParse((string)k.GetValue(valueName), out Guid val))
                     {
-                        regConfig[namery] = val;
+                        regConfig[valueName] = val;
                     }
                 }
                 if (regConfig.TryGetValue(Instance, out Guid result1))
