@@ -716,7 +716,7 @@ namespace ZenmeNia
                     throw new Exception("Unknown appname " + exename + " not starting with zenmenia.Cannot find config filename. Cannot continue");
             }
             // Variant is the exe name after "zenmenia", cut at the first underscore. For example
-            // "CgFiTtruck-test_2.exe" gives "truck-test_2" and then "truck-test". CreateClient
+            // "ZenmeNiatruck-test_2.exe" gives "truck-test_2" and then "truck-test". CreateClient
             // lower-cases it to pick the endpoint.
             string variant = exename.Substring("zenmenia".Length);
             if (variant.Contains("_"))
@@ -730,8 +730,7 @@ namespace ZenmeNia
                 // "-Test-Branch1", then loses "-Test" to give "-Branch1", and TrimStart leaves
                 // "Branch1". Replace is case-sensitive, so differently cased prefixes stay in the
                 // name.
-                var arg = namearg.Substring("/instance=".Length).Replace("ZenmeNiaCar", string.Empty).Replace("ZenmeNiaTruck", string.Empty).Replace("-Test", string.Empty).Replace("-Devel", string.Empty).TrimStart('-');
-                Instance = arg;
+                Instance = namearg.Substring("/instance=".Length).Replace("ZenmeNiaCar", string.Empty).Replace("ZenmeNiaTruck", string.Empty).Replace("-Test", string.Empty).Replace("-Devel", string.Empty).TrimStart('-');
             }
             // pokud se pousti ze PC a nikoliv ze service, tak nenastavi vstupni parametr /svcver
             var svcverarg = Environment.GetCommandLineArgs().Where(a => a.StartsWith("/svcver=")).FirstOrDefault();
